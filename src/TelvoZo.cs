@@ -381,7 +381,7 @@ namespace TelvoZo.TelvoZo
                         user_row.AppendChild(inf);
                     }
                     
-                    user.Close();
+                    // no user.Close(): under Mono it closes the search's shared connection and the next row fails
                     rows.AppendChild(user_row);
 
                     cnt++;
@@ -408,7 +408,7 @@ namespace TelvoZo.TelvoZo
             result = "";
             try
             {
-                doc.Load(this.MapPathSecure(_xmllink));
+                doc.Load(_xmllink); // the file path that IsFreshXml and UpdateXml use, not mapped
                 DateTime dt = DateTime.Parse(doc.ChildNodes[0].Attributes["DateTime"].Value);
                 result = "Updated at " + dt.ToString();
             }
@@ -803,6 +803,9 @@ namespace TelvoZo.TelvoZo
         {
             base.Render(writer);
         }
+
+        // own Direction: Mono's WebPart.Direction throws NotImplementedException when the part renders
+        public override ContentDirection Direction { get; set; }
 
         public enum contentorient { Left2Right = 0, Right2Left = 1, Top2Bottom = 2, Bottom2Top = 3 }
     }
