@@ -26,7 +26,7 @@ namespace TelvoZo.Tests
         {
             string file = Path.Combine(Path.GetTempPath(), "telvozo-" + Guid.NewGuid().ToString("N") + ".xml");
             if (xml != null) { File.WriteAllText(file, xml); }
-            return Get("Settings.aspx?xmllink=" + file + "&" + query);
+            return Get("Settings.aspx?xmllink=" + file + (query.Length > 0 ? "&" + query : ""));
         }
 
         // posts the page's form as a browser's callback does
@@ -76,6 +76,82 @@ namespace TelvoZo.Tests
             Assert.StartsWith("0|<table>", card);
             Assert.Contains("<td>" + _users[2] + "</td>", card);
             Assert.DoesNotContain(_users[0], card);
+        }
+        [Fact]
+        public void CallbackTReturnsTreeClientIdAndTree()
+        {
+            string page = Get("");
+            string tree = Callback("Default.aspx", page, "T");
+            Assert.StartsWith("0|Directory1_ctl05|", tree);
+            Assert.Contains("id=\"Directory1_ctl05\" class=\"telvozoTreeView\"", tree);
+            Assert.Contains(">" + _users[4] + "</a>", tree);
+        }
+
+        [Fact]
+        public void StylesheetInHeadAndPanelTreeheightHigh()
+        {
+            string page = Part("treeheight=150");
+            Assert.Contains("<link rel=\"stylesheet\" type=\"text/css\" href=\"/TelvoZo/TelvoZo.css\" />", Between(page, "<head>", "</head>"));
+            Assert.Contains("class=\"telvozoPanel\" style=\"height:150px;overflow:auto;\"", page);
+        }
+
+        [Fact]
+        public void SearchBoxAndListCallInvokeMethod()
+        {
+            string page = Get("");
+            Assert.Contains("id=\"alxdsearchcontrol\" onkeyup=\"javascript:SearchMethod()\"", page);
+            Assert.Contains("id=\"alxdselectcontrol\" onchange=\"javascript:InvokeMethod(this.options[this.selectedIndex].value,", page);
+            Assert.Contains("function SearchMethod()", page);
+            Assert.Contains("function InvokeMethod(argVal, ctxVal)\n                {window.WebForm_DoCallback('Directory1',argVal,OnCallComplete,ctxVal,null,true)}", page);
+        }
+
+        [Fact]
+        public void CacheFreshIsUsedExpiredIsReplaced()
+        {
+            Assert.Contains(">Zed Fresh</option>", Part("", Cache(DateTime.UtcNow.ToString("u"), "Zed Fresh")));
+            string page = Part("", Cache("2000-01-01 00:00:00Z", "Zed Old"));
+            Assert.DoesNotContain("Zed Old", page);
+            Assert.Contains(">" + _users[0] + "</option>", page);
+        }
+
+        [Fact]
+        public void CacheWithoutDirectory()
+        {
+            const string closed = "qrypath=LDAP://localhost:3891/DC=home,DC=local";
+            string page = Part(closed);
+            Assert.Contains("<span>Query is failed with error message: ", page);
+            Assert.DoesNotContain("class=\"telvozoSelect\"", page);
+            Assert.Contains(">Zed Old</option>", Part(closed, Cache("2000-01-01 00:00:00Z", "Zed Old")));
+        }
+
+        [Fact]
+        public void SettingWithSpaceOrEmptyShowsSorry()
+        {
+            string page = Part("qryfilter=(title=*)%20(objectClass=user)");
+            Assert.Contains("<span>Sorry, query filter contains a space. This is unacceptable.</span>", page);
+            Assert.DoesNotContain("class=\"telvozoSelect\"", page);
+            Assert.Contains("<span>Sorry, query keys is absent.</span>", Part("qrykeys="));
+        }
+
+        [Fact]
+        public void DefcontactNameOrMeShowsThatCard()
+        {
+            string page = Part("defcontact=Volk");
+            Assert.Contains("<td>" + _users[3] + "</td>", Between(page, "id=\"alxdinfo\"", "telvozoStatusbar"));
+            Assert.Matches("<option selected=\"selected\" value=\"\\d+\">" + _users[3] + "<", page);
+            Assert.Contains("<td>Olga Sokolova</td>", Between(Part("defcontact=[me]"), "id=\"alxdinfo\"", "telvozoStatusbar"));
+        }
+
+        [Theory]
+        [InlineData("Right2Left", "telvozoWContact", "align=\"right\"><table class=\"telvozoWTree\"")]
+        [InlineData("Top2Bottom", "telvozoWTree", "align=\"center\"><table class=\"telvozoWContact\"")]
+        [InlineData("Bottom2Top", "telvozoWContact", "align=\"center\"><table class=\"telvozoWTree\"")]
+        public void OrientationPlacesTreeAndCard(string orient, string first, string second)
+        {
+            string page = Part("cntorient=" + orient);
+            int i = page.IndexOf(second);
+            Assert.True(i > 0, second);
+            Assert.True(page.IndexOf("<table class=\"" + first + "\"") < i, first);
         }
     }
 }
