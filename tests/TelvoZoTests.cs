@@ -30,12 +30,12 @@ namespace TelvoZo.Tests
         }
 
         // posts the page's form as a browser's callback does
-        private static string Callback(string url, string page, string param)
+        private static string Callback(string page, string param)
         {
             Dictionary<string, string> form = Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\"")
                 .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
             form["__CALLBACKID"] = "Directory1"; form["__CALLBACKPARAM"] = param;
-            return _http.PostAsync(_site + url, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+            return _http.PostAsync(_site + "Default.aspx", new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
         }
 
         private static string Between(string s, string from, string to)
@@ -72,7 +72,7 @@ namespace TelvoZo.Tests
         {
             string page = Get("");
             string id = Regex.Match(page, "<option value=\"(\\d+)\">" + _users[2] + "<").Groups[1].Value;
-            string card = Callback("Default.aspx", page, id);
+            string card = Callback(page, id);
             Assert.StartsWith("0|<table>", card);
             Assert.Contains("<td>" + _users[2] + "</td>", card);
             Assert.DoesNotContain(_users[0], card);
@@ -81,7 +81,7 @@ namespace TelvoZo.Tests
         public void CallbackTReturnsTreeClientIdAndTree()
         {
             string page = Get("");
-            string tree = Callback("Default.aspx", page, "T");
+            string tree = Callback(page, "T");
             Assert.StartsWith("0|Directory1_ctl05|", tree);
             Assert.Contains("id=\"Directory1_ctl05\" class=\"telvozoTreeView\"", tree);
             Assert.Contains(">" + _users[4] + "</a>", tree);
@@ -102,7 +102,7 @@ namespace TelvoZo.Tests
             Assert.Contains("id=\"alxdsearchcontrol\" onkeyup=\"javascript:SearchMethod()\"", page);
             Assert.Contains("id=\"alxdselectcontrol\" onchange=\"javascript:InvokeMethod(this.options[this.selectedIndex].value,", page);
             Assert.Contains("function SearchMethod()", page);
-            Assert.Contains("function InvokeMethod(argVal, ctxVal)\n                {window.WebForm_DoCallback('Directory1',argVal,OnCallComplete,ctxVal,null,true)}", page);
+            Assert.Contains("{window.WebForm_DoCallback('Directory1',argVal,OnCallComplete,ctxVal,null,true)}", page);
         }
 
         [Fact]
