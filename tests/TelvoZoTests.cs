@@ -77,6 +77,7 @@ namespace TelvoZo.Tests
             Assert.Contains("<td>" + _users[2] + "</td>", card);
             Assert.DoesNotContain(_users[0], card);
         }
+
         [Fact]
         public void CallbackTReturnsTreeClientIdAndTree()
         {
