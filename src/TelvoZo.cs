@@ -80,7 +80,7 @@ namespace TelvoZo.TelvoZo
             set { _qrylogin = value; }
         }
 
-        [WebBrowsable(true), Personalizable(PersonalizationScope.Shared), WebDisplayName("Password (required)"),
+        [WebBrowsable(true), Personalizable(PersonalizationScope.Shared, true), WebDisplayName("Password (required)"),
             WebDescription("Password of user (for example, 12345678)")]
         public string qrypass
         {
@@ -122,7 +122,7 @@ namespace TelvoZo.TelvoZo
             set { _treeheight = value; }
         }
 
-        [WebBrowsable(true), Personalizable(PersonalizationScope.User), WebDisplayName("Path to XML file (not URI, required)"),
+        [WebBrowsable(true), Personalizable(PersonalizationScope.Shared), WebDisplayName("Path to XML file (not URI, required)"),
             WebDescription("Path to XML file for result of LDAP request (for example: C:\\TelvoZo\\LorlatroDirectory.xml)")]
         public string xmllink
         {
@@ -257,7 +257,7 @@ namespace TelvoZo.TelvoZo
             d2.XmlResolver = null;
             d2.Load(xsllink_tmp);
             XsltSettings xset = new XsltSettings();
-            xset.EnableDocumentFunction = true;
+            xset.EnableDocumentFunction = false;
             xset.EnableScript = false;
             XmlUrlResolver res = new XmlUrlResolver();
             res.Credentials = CredentialCache.DefaultNetworkCredentials;
@@ -491,11 +491,11 @@ namespace TelvoZo.TelvoZo
                     control.DataBindings.Add(nfs);
                 }
                 control.DataBind();
-                control.Nodes[0].Select(); control.Nodes[0].SelectAction = TreeNodeSelectAction.Expand;
-                if (control.Nodes[0] != null)
+                if (control.Nodes.Count > 0)
                 { 
+                    control.Nodes[0].Select(); control.Nodes[0].SelectAction = TreeNodeSelectAction.Expand;
                     control.CollapseAll(); control.Nodes[0].Expand();
-                    if (control.Nodes[0].ChildNodes[0] != null) { control.Nodes[0].ChildNodes[0].Expand(); }
+                    if (control.Nodes[0].ChildNodes.Count > 0) { control.Nodes[0].ChildNodes[0].Expand(); }
                 } 
             }
             catch { result = "Data bind for TreeView is failed."; return false; }
@@ -556,7 +556,7 @@ namespace TelvoZo.TelvoZo
 
         public TelvoZo()
         {
-            ExportMode = WebPartExportMode.All;
+            ExportMode = WebPartExportMode.NonSensitiveData;
         }
 
         protected override void CreateChildControls()
