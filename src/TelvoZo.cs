@@ -30,7 +30,7 @@ namespace TelvoZo.TelvoZo
         private string _qrylogin;
         private string _qrypass;
         private int _updatehours = 24;
-        private string _xmllink = @"c:\LorlatroDirectory.xml";
+        private string _xmllink = _defxmllink;
         private string _xsllink = @"c:\LorlatroTreeView.xsl";
         private string _xsllink2 = @"c:\LorlatroContact.xsl";
         private string _xsllink3 = @"c:\LorlatroSelect.xsl";
@@ -459,7 +459,6 @@ namespace TelvoZo.TelvoZo
             try
             {
                 xslArg = new XsltArgumentList();
-                xslArg = new XsltArgumentList();
                 keys = _qrykeys.Split(new char[] { ',' });
                 for (kn = 0; kn < keys.Length; kn++) xslArg.AddParam("param" + kn, string.Empty, keys[kn]);
                 chg = TransformIt(out trn, doc, _xsllink, xslArg);
@@ -512,7 +511,6 @@ namespace TelvoZo.TelvoZo
                 string trn;
                 bool chg;
                 XsltArgumentList xslArg;
-                xslArg = new XsltArgumentList();
                 xslArg = new XsltArgumentList();
                 xslArg.AddParam("alxdcontactkey", string.Empty, arg);
                 xslArg.AddParam("alxdusername", string.Empty, this.Context.User.Identity.Name);
@@ -617,7 +615,7 @@ namespace TelvoZo.TelvoZo
 					string ses = _defcontact;
 					if ("[ME]" == _defcontact.ToUpper())
 					{
-						ses = ((SPUser)SPContext.Current.Web.CurrentUser).Name;
+						ses = SPContext.Current.Web.CurrentUser.Name;
 					}
 					ListItem ul = lorlatroDdl.Items.OfType<ListItem>().FirstOrDefault(item => item.Text.Contains(ses));
 					if (ul != null) { lorlatroDdl.SelectedIndex = lorlatroDdl.Items.IndexOf(ul); upd = ul.Value; }
